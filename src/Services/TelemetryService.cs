@@ -36,3 +36,11 @@ internal class TelemetryPayload
     public string environment { get; set; } = string.Empty;
     public string? correlation_id { get; set; }
 }
+
+/// <summary>
+/// Internal batch body posted to the telemetry endpoint: { "events": [...] }.
+/// </summary>
+internal class TelemetryBatchPayload
+{
+    public List<TelemetryPayload> events { get; set; } = new();
+}

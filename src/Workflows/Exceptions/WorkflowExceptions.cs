@@ -95,3 +95,46 @@ public class WorkflowTimeoutException : WorkflowException
     {
     }
 }
+
+/// <summary>
+/// Raised when a workflow type is not registered in the workflow registry.
+/// </summary>
+public class WorkflowRegistryException : WorkflowException
+{
+    /// <summary>
+    /// The registered names are listed in the message and stored in Details as a list.
+    /// </summary>
+    public WorkflowRegistryException(string workflowType, IEnumerable<string> registeredNames)
+        : this(workflowType, registeredNames.ToList())
+    {
+    }
+
+    private WorkflowRegistryException(string workflowType, List<string> registeredNames)
+        : base(
+            $"Workflow not registered: {workflowType}\n\nRegistered workflows: {(registeredNames.Count > 0 ? string.Join(", ", registeredNames) : "(none)")}\n\nTo fix:\n1. Mark the workflow class with [EaseWorkflow(\"{workflowType}\")]\n2. Pass its assembly to AddEaseWorkflows(...) or call WorkflowRegistry.Register(...)\n3. Check the workflow type name for typos",
+            new Dictionary<string, object>
+            {
+                ["workflow_type"] = workflowType,
+                ["registered_names"] = registeredNames
+            })
+    {
+    }
+}
+
+/// <summary>
+/// Raised when a signal cannot be delivered to a workflow.
+/// </summary>
+public class WorkflowSignalException : WorkflowException
+{
+    public WorkflowSignalException(string workflowId, string signalName, string reason)
+        : base(
+            $"Failed to send signal '{signalName}' to workflow {workflowId}\n\nReason: {reason}\n\nCheck that the workflow is running and that the signal name matches a [WorkflowSignal] handler.",
+            new Dictionary<string, object>
+            {
+                ["workflow_id"] = workflowId,
+                ["signal_name"] = signalName,
+                ["reason"] = reason
+            })
+    {
+    }
+}

@@ -11,6 +11,13 @@ using Microsoft.Extensions.Logging;
 namespace Ease.Framework.Core.Workflows.Extensions;
 
 /// <summary>
+/// Marker service whose registration sets up the workflow registry's logger when resolved.
+/// </summary>
+public interface IConfigureOptions
+{
+}
+
+/// <summary>
 /// DI extensions for EASE Workflows.
 /// Registers the workflow client and discovers workflows from assemblies.
 /// </summary>

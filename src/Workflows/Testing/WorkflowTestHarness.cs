@@ -125,7 +125,7 @@ public class WorkflowTestHarness : IAsyncDisposable
         var context = new EaseWorkflowContext(
             tenantSlug,
             correlationId,
-            source: "test-harness"
+            metadata: new Dictionary<string, object?> { ["source"] = "test-harness" }
         );
 
         // The input carries the context under "_ease_context". ExecuteWorkflowAsync strips that
@@ -490,6 +490,17 @@ public class WorkflowTestHarness : IAsyncDisposable
 
         await Task.CompletedTask;
     }
+}
+
+/// <summary>
+/// Execution status of a workflow run in the test harness
+/// </summary>
+public enum WorkflowExecutionStatus
+{
+    Running,
+    Completed,
+    Failed,
+    Timeout
 }
 
 /// <summary>
