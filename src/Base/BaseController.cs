@@ -114,9 +114,8 @@ public abstract class BaseController : ControllerBase
 
         if (!string.IsNullOrEmpty(location))
         {
-            // A non-empty location is used as a route name, not as a URL, so it must match a named
-            // route.
-            return CreatedAtRoute(location, response);
+            // A non-empty location is sent as the Location header of the 201 response.
+            return base.Created(location, response);
         }
 
         return StatusCode(201, response);

@@ -55,7 +55,9 @@ public class GlobalExceptionMiddleware
         ITelemetryService telemetryService)
     {
         var loggingContext = _contextAccessor.GetContext();
-        var correlationId = loggingContext?.CorrelationId ?? "unknown";
+        // The accessor's context is cleared once LoggingContextMiddleware returns, so the id it
+        // keeps in HttpContext.Items is read as well.
+        var correlationId = loggingContext?.CorrelationId ?? context.Items["CorrelationId"] as string ?? "unknown";
 
         // Log the exception with full context
         if (loggingContext != null)
