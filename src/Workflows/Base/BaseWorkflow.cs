@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Ease.Framework.Core.Services;
 using Ease.Framework.Core.Workflows.Context;
 using Microsoft.Extensions.Logging;
@@ -27,6 +28,17 @@ public abstract class BaseWorkflow
     private readonly Dictionary<string, object?> _signalValues = new();
     private readonly Dictionary<string, bool> _signalReceived = new();
     private readonly Dictionary<string, TaskCompletionSource<object?>> _signalWaiters = new();
+
+    /// <summary>
+    /// Clock for timers (signal timeouts, sleeps, activity timeouts and retry waits); the test
+    /// harness hands in its own.
+    /// </summary>
+    internal TimeProvider TimeProvider { get; set; } = TimeProvider.System;
+
+    /// <summary>
+    /// Activity handlers that run in place of the [EaseActivity] methods of the same name.
+    /// </summary>
+    internal IReadOnlyDictionary<string, Func<object, Task<object>>>? ActivityMocks { get; set; }
 
     protected BaseWorkflow()
     {
@@ -129,11 +141,33 @@ public abstract class BaseWorkflow
         var sw = Stopwatch.StartNew();
         try
         {
-            // No work is done on the input here; the delay only gives the token a chance to
-            // cancel, and the result is always the default of TResult.
-            await Task.Delay(1, cancellationToken);
-            
-            TResult result = default!;
+            var method = FindHandler<Attributes.EaseActivityAttribute>(activityName, a => a.Name, BindingFlags.NonPublic);
+            var policy = method?.GetCustomAttribute<Attributes.EaseActivityAttribute>(inherit: true) ?? new Attributes.EaseActivityAttribute();
+            Func<Task<object?>> attempt = ActivityMocks != null && ActivityMocks.TryGetValue(activityName, out var mock)
+                ? async () => await mock(input)
+                : method != null
+                    ? () => InvokeActivityAsync(method, input)
+                    : throw new Exceptions.WorkflowException($"Activity not found: {activityName}. Mark a method of {GetType().Name} with [EaseActivity(\"{activityName}\")].");
+
+            var attempts = maxRetryAttempts ?? policy.MaxRetryAttempts;
+            var interval = TimeSpan.FromSeconds(policy.RetryInitialIntervalSeconds);
+            object? value;
+            for (var attemptNumber = 1; ; attemptNumber++)
+            {
+                try
+                {
+                    value = await attempt().WaitAsync(startToCloseTimeout ?? TimeSpan.FromSeconds(policy.StartToCloseTimeoutSeconds), TimeProvider, cancellationToken);
+                    break;
+                }
+                catch (Exception ex) when (attemptNumber < attempts && !cancellationToken.IsCancellationRequested)
+                {
+                    Logger?.LogWarning(ex, "Activity {ActivityName} attempt {Attempt} failed; retrying in {Interval}", activityName, attemptNumber, interval);
+                    await Task.Delay(interval, TimeProvider, cancellationToken);
+                    interval = TimeSpan.FromSeconds(Math.Min(interval.TotalSeconds * policy.RetryBackoffCoefficient, policy.RetryMaximumIntervalSeconds));
+                }
+            }
+
+            TResult result = value is TResult typed ? typed : value is null ? default! : (TResult)Convert.ChangeType(value, typeof(TResult));
             sw.Stop();
             
             // Emit activity success event (if telemetry injected)
@@ -150,8 +184,8 @@ public abstract class BaseWorkflow
         }
         catch (Exception ex)
         {
-            // On failure (including cancellation from the delay) the failure event is emitted and
-            // the original exception is rethrown unchanged.
+            // On failure (the last attempt, a missing activity or cancellation) the failure event
+            // is emitted and the original exception is rethrown unchanged.
             sw.Stop();
             _ = TrackLifecycleEventAsync("workflow.activity_failed", new Dictionary<string, object?>
             {
@@ -206,7 +240,7 @@ public abstract class BaseWorkflow
         {
             if (timeout.HasValue)
             {
-                using var cts = new CancellationTokenSource(timeout.Value);
+                using var cts = new CancellationTokenSource(timeout.Value, TimeProvider);
                 // A timeout completes the wait with null rather than throwing, so callers cannot
                 // tell a timeout from a signal sent with null data.
                 cts.Token.Register(() => tcs.TrySetResult(null));
@@ -275,18 +309,11 @@ public abstract class BaseWorkflow
         // Track signal receipt
         _ = TrackSignalReceivedAsync(signalName);
 
-        // Attempt to invoke methods marked with [WorkflowSignal]
-        var methods = GetType().GetMethods();
-        foreach (var method in methods)
+        // Attempt to invoke methods marked with [WorkflowSignal]; names match case-insensitively,
+        // and only the first matching handler is invoked.
+        var method = FindHandler<Attributes.WorkflowSignalAttribute>(signalName, a => a.Name);
+        if (method != null)
         {
-            // Names match case-insensitively, and only the first matching handler is invoked
-            // because of the break below.
-            var attr = method.GetCustomAttributes(typeof(Attributes.WorkflowSignalAttribute), inherit: true).FirstOrDefault() as Attributes.WorkflowSignalAttribute;
-            if (attr == null) continue;
-
-            var name = attr.Name ?? method.Name;
-            if (!name.Equals(signalName, StringComparison.OrdinalIgnoreCase)) continue;
-
             try
             {
                 // Build parameters from matching names
@@ -299,9 +326,31 @@ public abstract class BaseWorkflow
             {
                 Logger?.LogError(ex, "Error invoking signal handler {SignalName}", signalName);
             }
-
-            break;
         }
+    }
+
+    /// <summary>
+    /// Finds the first method marked with TAttribute whose attribute name, else method name,
+    /// matches case-insensitively.
+    /// </summary>
+    private MethodInfo? FindHandler<TAttribute>(string name, Func<TAttribute, string?> attributeName, BindingFlags extraFlags = default)
+        where TAttribute : Attribute
+    {
+        return GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance | extraFlags).FirstOrDefault(method =>
+            method.GetCustomAttribute<TAttribute>(inherit: true) is { } attr &&
+            (attributeName(attr) ?? method.Name).Equals(name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Runs an [EaseActivity] method with its parameters bound from the input by name, awaiting
+    /// it when it returns a task.
+    /// </summary>
+    private async Task<object?> InvokeActivityAsync(MethodInfo method, object input)
+    {
+        var returned = method.Invoke(this, BindingFlags.DoNotWrapExceptions, null, BuildMethodParameters(method, ObjectToDictionary(input)!), null);
+        if (returned is not Task task) return returned;
+        await task;
+        return method.ReturnType.IsGenericType ? method.ReturnType.GetProperty("Result")!.GetValue(task) : null;
     }
 
     /// <summary>
@@ -311,15 +360,9 @@ public abstract class BaseWorkflow
     {
         // Returns null both when no handler matches and when the handler throws; handlers must
         // take no parameters.
-        var methods = GetType().GetMethods();
-        foreach (var method in methods)
+        var method = FindHandler<Attributes.WorkflowQueryAttribute>(queryName, a => a.Name);
+        if (method != null)
         {
-            var attr = method.GetCustomAttributes(typeof(Attributes.WorkflowQueryAttribute), inherit: true).FirstOrDefault() as Attributes.WorkflowQueryAttribute;
-            if (attr == null) continue;
-
-            var name = attr.Name ?? method.Name;
-            if (!name.Equals(queryName, StringComparison.OrdinalIgnoreCase)) continue;
-
             try
             {
                 // Invoke query handler with no params
@@ -522,7 +565,7 @@ public abstract class BaseWorkflow
     /// </summary>
     protected virtual async Task SleepAsync(TimeSpan duration, CancellationToken cancellationToken = default)
     {
-        await Task.Delay(duration, cancellationToken);
+        await Task.Delay(duration, TimeProvider, cancellationToken);
     }
 
     /// <summary>

@@ -34,8 +34,8 @@ public class WorkflowTestHarness : IAsyncDisposable
     /// </summary>
     private readonly Dictionary<string, MockWorkflowExecution> _executions = new();
     /// <summary>
-    /// Mocks are stored per activity name, and re-mocking a name replaces its earlier handler. No
-    /// method shown here reads this table.
+    /// Mocks are stored per activity name, and re-mocking a name replaces its earlier handler.
+    /// Workflows started here run a mocked handler in place of the activity method.
     /// </summary>
     private readonly Dictionary<string, Func<object, Task<object>>> _activityMocks = new();
     private readonly Dictionary<string, Type> _registeredWorkflows = new();
@@ -45,9 +45,8 @@ public class WorkflowTestHarness : IAsyncDisposable
     private readonly bool _autoClearRegistry;
     private readonly MockTelemetryService _telemetryService;
 
-    // Time manipulation for testing timeout scenarios
-    private DateTime _virtualTime;
-    private TimeSpan _timeOffset;
+    // Time manipulation for testing timeout scenarios: the clock of the workflows started here
+    private readonly HarnessClock _clock = new();
 
     public WorkflowTestHarness(
         TimeSpan? defaultTimeout = null,
@@ -59,8 +58,6 @@ public class WorkflowTestHarness : IAsyncDisposable
         _loggerFactory = loggerFactory ?? Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance;
         _logger = _loggerFactory.CreateLogger<WorkflowTestHarness>();
         _telemetryService = new MockTelemetryService();
-        _virtualTime = DateTime.UtcNow;
-        _timeOffset = TimeSpan.Zero;
 
         // The registry is static and shared across the process, so clearing it here also drops
         // workflows that other harnesses or setup code registered.
@@ -143,6 +140,8 @@ public class WorkflowTestHarness : IAsyncDisposable
             workflowType,
             _telemetryService
         );
+        workflowInstance.TimeProvider = _clock;
+        workflowInstance.ActivityMocks = _activityMocks;
 
         var execution = new MockWorkflowExecution
         {
@@ -291,9 +290,8 @@ public class WorkflowTestHarness : IAsyncDisposable
     public async Task SkipTimeAsync(TimeSpan duration)
     {
         // The offset adds up across calls. After skipping 1h and then 30m, VirtualTime is the
-        // current UTC time plus 1h30m, measured at the moment of the second call.
-        _timeOffset += duration;
-        _virtualTime = DateTime.UtcNow + _timeOffset;
+        // current UTC time plus 1h30m, and every workflow timer that fell due in between fires.
+        _clock.Skip(duration);
 
         _logger.LogDebug("Skipped time by {Duration}", duration);
 
@@ -409,7 +407,7 @@ public class WorkflowTestHarness : IAsyncDisposable
     /// <summary>
     /// Gets the current virtual time for testing time-sensitive operations
     /// </summary>
-    public DateTime VirtualTime => _virtualTime;
+    public DateTime VirtualTime => _clock.GetUtcNow().UtcDateTime;
 
     private async Task ExecuteWorkflowAsync(
         MockWorkflowExecution execution,
@@ -489,6 +487,70 @@ public class WorkflowTestHarness : IAsyncDisposable
         _logger.LogDebug("WorkflowTestHarness cleaned up");
 
         await Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// The harness's clock: real time plus the time skipped so far. Its timers fire when real time
+/// reaches them or when a skip moves the clock past them.
+/// </summary>
+internal sealed class HarnessClock : TimeProvider
+{
+    private readonly List<HarnessTimer> _timers = new();
+    private TimeSpan _offset;
+
+    public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + _offset;
+
+    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
+    {
+        var timer = new HarnessTimer(this, callback, state);
+        lock (_timers) _timers.Add(timer);
+        timer.Change(dueTime, period);
+        return timer;
+    }
+
+    public void Skip(TimeSpan duration)
+    {
+        lock (_timers)
+        {
+            _offset += duration;
+            foreach (var timer in _timers) timer.Reschedule();
+        }
+    }
+
+    private sealed class HarnessTimer(HarnessClock clock, TimerCallback callback, object? state) : ITimer
+    {
+        private readonly Timer _timer = new(callback, state, Timeout.Infinite, Timeout.Infinite);
+        private DateTimeOffset? _due;
+        private TimeSpan _period = Timeout.InfiniteTimeSpan;
+
+        public bool Change(TimeSpan dueTime, TimeSpan period)
+        {
+            _due = dueTime == Timeout.InfiniteTimeSpan ? null : clock.GetUtcNow() + dueTime;
+            _period = period;
+            return _timer.Change(dueTime, period);
+        }
+
+        public void Reschedule()
+        {
+            if (_due is { } due)
+            {
+                var remaining = due - clock.GetUtcNow();
+                _timer.Change(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero, _period);
+            }
+        }
+
+        public void Dispose()
+        {
+            lock (clock._timers) clock._timers.Remove(this);
+            _timer.Dispose();
+        }
+
+        public ValueTask DisposeAsync()
+        {
+            Dispose();
+            return ValueTask.CompletedTask;
+        }
     }
 }
 
