@@ -40,6 +40,11 @@ public abstract class BaseWorkflow
     /// </summary>
     internal IReadOnlyDictionary<string, Func<object, Task<object>>>? ActivityMocks { get; set; }
 
+    /// <summary>
+    /// The run's cancellation token (the one RunAsync is given); it ends signal waits and sleeps.
+    /// </summary>
+    internal CancellationToken RunCancellation { get; set; }
+
     protected BaseWorkflow()
     {
     }
@@ -235,6 +240,7 @@ public abstract class BaseWorkflow
         // Only one waiter per signal name is kept; a second concurrent wait replaces the first,
         // which then gets no value from ReceiveSignal.
         _signalWaiters[signalName] = tcs;
+        using var runCancellation = RunCancellation.Register(() => tcs.TrySetCanceled(RunCancellation));
 
         try
         {
@@ -565,7 +571,8 @@ public abstract class BaseWorkflow
     /// </summary>
     protected virtual async Task SleepAsync(TimeSpan duration, CancellationToken cancellationToken = default)
     {
-        await Task.Delay(duration, TimeProvider, cancellationToken);
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, RunCancellation);
+        await Task.Delay(duration, TimeProvider, cancellation.Token);
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using Ease.Framework.Core.Workflows.Context;
 using Ease.Framework.Core.Workflows.Exceptions;
 using Ease.Framework.Core.Workflows.Registry;
 using Microsoft.Extensions.Logging;
+using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 
 namespace Ease.Framework.Core.Workflows.Client;
@@ -19,6 +20,7 @@ public class WorkflowClient : IDisposable
     private readonly ILogger<WorkflowClient>? _logger;
     private readonly WorkflowClientOptions _options;
     private readonly ITelemetryService? _telemetryService;
+    private HttpClient? _httpClient;
     private bool _connected;
     private bool _disposed;
 
@@ -63,6 +65,8 @@ public class WorkflowClient : IDisposable
         {
             _connected = false;
             _disposed = true;
+            _httpClient?.Dispose();
+            _httpClient = null;
         }
     }
 
@@ -78,8 +82,9 @@ public class WorkflowClient : IDisposable
 
         try
         {
-            // Simulated connection
-            await Task.Delay(1, cancellationToken);
+            // Waits for results are bounded by the callers' timeouts, not by the HTTP client.
+            _httpClient ??= new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+            (await _httpClient.GetAsync($"{_options.TemporalUrl.TrimEnd('/')}/api/health", cancellationToken)).EnsureSuccessStatusCode();
             _connected = true;
             _logger?.LogInformation(
                 "Connected to Temporal at {Url}, namespace: {Namespace}",
@@ -158,7 +163,7 @@ public class WorkflowClient : IDisposable
             metadata);
 
         // Inject context into input
-        WorkflowContextHelper.InjectContext(input, context);
+        var enrichedInput = WorkflowContextHelper.InjectContext(input, context);
 
         // Get task queue
         var workflowMetadata = WorkflowRegistry.Get(workflowType);
@@ -170,6 +175,16 @@ public class WorkflowClient : IDisposable
 
         try
         {
+            await SendAsync(HttpMethod.Post, "workflows", new Dictionary<string, object?>
+            {
+                ["workflow_type"] = workflowType,
+                ["workflow_id"] = workflowId,
+                ["task_queue"] = queue,
+                ["tenant_slug"] = tenantSlug,
+                ["correlation_id"] = correlationId,
+                ["input"] = enrichedInput
+            }, cancellationToken);
+
             _logger?.LogInformation(
                 "Started workflow {WorkflowType}: {WorkflowId} (tenant: {TenantSlug}, correlation: {CorrelationId})",
                 workflowType, workflowId, tenantSlug, correlationId);
@@ -218,6 +233,8 @@ public class WorkflowClient : IDisposable
 
         try
         {
+            await SendAsync(HttpMethod.Post, $"{WorkflowPath(workflowId)}/signals/{Uri.EscapeDataString(signalName)}", data ?? new Dictionary<string, object?>(), cancellationToken);
+
             _logger?.LogInformation(
                 "Sent signal '{SignalName}' to workflow {WorkflowId}",
                 signalName, workflowId);
@@ -264,8 +281,7 @@ public class WorkflowClient : IDisposable
 
         try
         {
-            // Simulated query result
-            return new Dictionary<string, object?>();
+            return await SendAsync<Dictionary<string, object?>>(HttpMethod.Get, $"{WorkflowPath(workflowId)}/queries/{Uri.EscapeDataString(queryName)}", cancellationToken);
         }
         catch (Exception)
         {
@@ -285,6 +301,8 @@ public class WorkflowClient : IDisposable
 
         try
         {
+            await SendAsync(HttpMethod.Post, $"{WorkflowPath(workflowId)}/cancel", new Dictionary<string, object?> { ["reason"] = reason }, cancellationToken);
+
             _logger?.LogInformation(
                 "Cancelled workflow {WorkflowId}: {Reason}",
                 workflowId, reason ?? "No reason provided");
@@ -307,8 +325,10 @@ public class WorkflowClient : IDisposable
 
         try
         {
-            // Simulated result
-            return new WorkflowResult { Success = true };
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            if (timeout.HasValue)
+                wait.CancelAfter(timeout.Value);
+            return await SendAsync<WorkflowResult>(HttpMethod.Get, $"{WorkflowPath(workflowId)}/result", wait.Token);
         }
         catch (OperationCanceledException)
         {
@@ -332,11 +352,7 @@ public class WorkflowClient : IDisposable
 
         try
         {
-            return new WorkflowStatusInfo
-            {
-                WorkflowId = workflowId,
-                Status = "UNKNOWN"
-            };
+            return await SendAsync<WorkflowStatusInfo>(HttpMethod.Get, WorkflowPath(workflowId), cancellationToken);
         }
         catch (Exception)
         {
@@ -355,8 +371,33 @@ public class WorkflowClient : IDisposable
         CancellationToken cancellationToken = default)
     {
         await EnsureConnectedAsync(cancellationToken);
-        return Array.Empty<WorkflowStatusInfo>();
+        var query = $"tenant={Uri.EscapeDataString(tenantSlug ?? "")}&type={Uri.EscapeDataString(workflowType ?? "")}&status={Uri.EscapeDataString(status ?? "")}&limit={limit}";
+        return await SendAsync<List<WorkflowStatusInfo>>(HttpMethod.Get, $"workflows?{query}", cancellationToken);
     }
+
+    /// <summary>
+    /// Calls the workflow server in this client's namespace; a status other than success throws
+    /// HttpRequestException with the server's message.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(method, $"{_options.TemporalUrl!.TrimEnd('/')}/api/namespaces/{Uri.EscapeDataString(Namespace)}/{path}")
+        {
+            Content = body == null ? null : JsonContent.Create(body)
+        };
+        var response = await _httpClient!.SendAsync(request, cancellationToken);
+        if (!response.IsSuccessStatusCode)
+            throw new HttpRequestException(await response.Content.ReadAsStringAsync(cancellationToken), null, response.StatusCode);
+        return response;
+    }
+
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, CancellationToken cancellationToken)
+    {
+        var response = await SendAsync(method, path, null, cancellationToken);
+        return (await response.Content.ReadFromJsonAsync<T>(cancellationToken))!;
+    }
+
+    private static string WorkflowPath(string workflowId) => $"workflows/{Uri.EscapeDataString(workflowId)}";
 
     /// <summary>
     /// Callers discard the returned task with "_ =", so telemetry never delays or fails a workflow

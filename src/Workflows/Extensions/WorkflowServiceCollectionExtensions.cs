@@ -42,6 +42,8 @@ public static class WorkflowServiceCollectionExtensions
         if (configuration != null)
         {
             configuration.Bind(options);
+            // The documented key is "Url", as in "Temporal": { "Url": "…" }.
+            options.TemporalUrl ??= configuration["Url"];
         }
 
         // An empty or missing URL after binding switches to environment defaults, then binds

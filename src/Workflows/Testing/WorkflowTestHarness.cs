@@ -142,6 +142,7 @@ public class WorkflowTestHarness : IAsyncDisposable
         );
         workflowInstance.TimeProvider = _clock;
         workflowInstance.ActivityMocks = _activityMocks;
+        workflowInstance.RunCancellation = cancellationToken;
 
         var execution = new MockWorkflowExecution
         {
