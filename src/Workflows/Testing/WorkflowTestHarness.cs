@@ -519,15 +519,27 @@ internal sealed class HarnessClock : TimeProvider
         }
     }
 
-    private sealed class HarnessTimer(HarnessClock clock, TimerCallback callback, object? state) : ITimer
+    private sealed class HarnessTimer : ITimer
     {
-        private readonly Timer _timer = new(callback, state, Timeout.Infinite, Timeout.Infinite);
+        private readonly HarnessClock _clock;
+        private readonly Timer _timer;
         private DateTimeOffset? _due;
         private TimeSpan _period = Timeout.InfiniteTimeSpan;
 
+        public HarnessTimer(HarnessClock clock, TimerCallback callback, object? state)
+        {
+            _clock = clock;
+            // A one-shot timer that has fired is no longer due, so a later skip does not fire it again.
+            _timer = new Timer(_ =>
+            {
+                if (_period == Timeout.InfiniteTimeSpan) _due = null;
+                callback(state);
+            }, null, Timeout.Infinite, Timeout.Infinite);
+        }
+
         public bool Change(TimeSpan dueTime, TimeSpan period)
         {
-            _due = dueTime == Timeout.InfiniteTimeSpan ? null : clock.GetUtcNow() + dueTime;
+            _due = dueTime == Timeout.InfiniteTimeSpan ? null : _clock.GetUtcNow() + dueTime;
             _period = period;
             return _timer.Change(dueTime, period);
         }
@@ -536,14 +548,14 @@ internal sealed class HarnessClock : TimeProvider
         {
             if (_due is { } due)
             {
-                var remaining = due - clock.GetUtcNow();
+                var remaining = due - _clock.GetUtcNow();
                 _timer.Change(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero, _period);
             }
         }
 
         public void Dispose()
         {
-            lock (clock._timers) clock._timers.Remove(this);
+            lock (_clock._timers) _clock._timers.Remove(this);
             _timer.Dispose();
         }
 
