@@ -43,8 +43,8 @@ public class GlobalExceptionMiddleware
         }
         catch (Exception exception)
         {
-            // The exception is swallowed here and turned into a JSON response, so middleware
-            // outside this one sees a normal completion.
+            // Unless the response has started, the exception is swallowed here and turned into a
+            // JSON response, so middleware outside this one sees a normal completion.
             await HandleExceptionAsync(context, exception, telemetryService);
         }
     }
@@ -135,10 +135,13 @@ public class GlobalExceptionMiddleware
             }
         };
 
+        // Once the response has started its status can no longer change, so the exception goes on
+        // to the server, which aborts the response.
+        if (context.Response.HasStarted)
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(exception);
+
         // Write response
         context.Response.ContentType = "application/json";
-        // Setting the status code fails if the response has already started. In that case the
-        // write throws out of this handler.
         context.Response.StatusCode = statusCode;
 
         // Camel case matches the response contract and indentation applies only in development.
@@ -167,21 +170,21 @@ public class GlobalExceptionMiddleware
             ArgumentException or ArgumentNullException => (
                 400,
                 "INVALID_ARGUMENT",
-                exception.Message,
+                _isDevelopment ? exception.Message : "The request contains an invalid argument.",
                 new Dictionary<string, object?> { ["exceptionType"] = exception.GetType().Name }
             ),
 
             InvalidOperationException => (
                 422,
                 "INVALID_OPERATION",
-                exception.Message,
+                _isDevelopment ? exception.Message : "The operation is not valid in the current state.",
                 new Dictionary<string, object?> { ["exceptionType"] = exception.GetType().Name }
             ),
 
             UnauthorizedAccessException => (
                 403,
                 "FORBIDDEN",
-                exception.Message,
+                _isDevelopment ? exception.Message : "Access to the requested resource is denied.",
                 new Dictionary<string, object?> { ["exceptionType"] = exception.GetType().Name }
             ),
 

@@ -95,13 +95,17 @@ public class WebPipelineTests
     }
 
     [Theory]
-    [InlineData(false, "An unexpected error occurred. Please try again later.", false)]
-    [InlineData(true, "secret internals", true)]
-    public async Task Unexpected_errors_show_message_and_details_only_in_development(bool development, string message, bool hasDetails)
+    [InlineData("other", false, "An unexpected error occurred. Please try again later.", false)]
+    [InlineData("other", true, "secret internals", true)]
+    [InlineData("argument", false, "The request contains an invalid argument.", false)]
+    [InlineData("operation", false, "The operation is not valid in the current state.", false)]
+    [InlineData("access", false, "Access to the requested resource is denied.", false)]
+    [InlineData("access", true, "no", true)]
+    public async Task Raw_messages_and_details_show_only_in_development(string kind, bool development, string message, bool hasDetails)
     {
         await using var app = new TestApp(development: development);
 
-        var error = (await Json(await app.Client.GetAsync("/items/throw/other"))).GetProperty("errors")[0];
+        var error = (await Json(await app.Client.GetAsync($"/items/throw/{kind}"))).GetProperty("errors")[0];
 
         Assert.Equal(message, error.GetProperty("message").GetString());
         Assert.Equal(hasDetails, error.GetProperty("details").ValueKind == JsonValueKind.Object);
