@@ -47,22 +47,22 @@ public class EasePlatformOptions
     /// <summary>
     /// Logging service endpoint path
     /// </summary>
-    public string LogsEndpoint { get; set; } = "/platform/logs";
+    public string LogsEndpoint { get; set; } = "/logs";
 
     /// <summary>
     /// Metrics service endpoint path
     /// </summary>
-    public string MetricsEndpoint { get; set; } = "/platform/metrics";
+    public string MetricsEndpoint { get; set; } = "/metrics";
 
     /// <summary>
     /// Tracing service endpoint path
     /// </summary>
-    public string TracesEndpoint { get; set; } = "/platform/traces";
+    public string TracesEndpoint { get; set; } = "/traces";
 
     /// <summary>
     /// Vault service endpoint path
     /// </summary>
-    public string VaultEndpoint { get; set; } = "/platform/vault";
+    public string VaultEndpoint { get; set; } = "/vault";
 
     /// <summary>
     /// Get the logging service URL

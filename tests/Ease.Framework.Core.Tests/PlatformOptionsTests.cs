@@ -12,10 +12,10 @@ public class PlatformOptionsTests
     {
         var options = new EasePlatformOptions { BaseUrl = "http://gw.local/platform/", LogstashHost = "ls", LogstashPort = 5000 };
 
-        Assert.Equal("http://gw.local/platform/platform/logs", options.GetLogsUrl());
-        Assert.Equal("http://gw.local/platform/platform/metrics", options.GetMetricsUrl());
-        Assert.Equal("http://gw.local/platform/platform/traces", options.GetTracesUrl());
-        Assert.Equal("http://gw.local/platform/platform/vault", options.GetVaultUrl());
+        Assert.Equal("http://gw.local/platform/logs", options.GetLogsUrl());
+        Assert.Equal("http://gw.local/platform/metrics", options.GetMetricsUrl());
+        Assert.Equal("http://gw.local/platform/traces", options.GetTracesUrl());
+        Assert.Equal("http://gw.local/platform/vault", options.GetVaultUrl());
         Assert.True(options.IsKongBased());
     }
 
