@@ -52,6 +52,14 @@ public class ActivityTestWorkflow : BaseWorkflow
 
     [EaseActivity(StartToCloseTimeoutSeconds = 5, MaxRetryAttempts = 1)]
     public Task<int> Hang() => new TaskCompletionSource<int>().Task;
+
+    private int? _snoozeHours;
+
+    [WorkflowSignal]
+    public void Snooze(int? hours) => _snoozeHours = hours;
+
+    [WorkflowQuery]
+    public int? GetSnoozeHours() => _snoozeHours;
 }
 
 [Collection(RegistryCollection.Name)]
@@ -211,13 +219,15 @@ public class WorkflowHarnessTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Sleep_ends_when_time_is_skipped()
+    public async Task Sleep_ends_when_time_is_skipped_and_signals_reach_nullable_parameters()
     {
         var id = await _harness.StartWorkflowAsync("activity-test", "acme", new() { ["activity"] = "sleep" });
 
+        await _harness.SignalWorkflowAsync(id, "Snooze", new { hours = 2 });
         var result = await SkipUntilDoneAsync(id, stepSeconds: 600);
 
         Assert.Equal(true, result.Data["Slept"]);
+        Assert.Equal(2, await _harness.QueryWorkflowAsync(id, "GetSnoozeHours"));
         Assert.True(_harness.VirtualTime > DateTime.UtcNow.AddMinutes(59));
     }
 }

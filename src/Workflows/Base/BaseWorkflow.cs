@@ -635,8 +635,10 @@ public abstract class BaseWorkflow
             var p = parameters[i];
             if (data is not null && data.TryGetValue(p.Name!, out var val))
             {
-                // Convert if necessary
-                args[i] = Convert.ChangeType(val, p.ParameterType);
+                // Convert if necessary; a nullable parameter takes its underlying type
+                args[i] = val is null || p.ParameterType.IsInstanceOfType(val)
+                    ? val
+                    : Convert.ChangeType(val, Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType);
             }
             else
             {
