@@ -146,16 +146,17 @@ public class AutomaticTelemetryMiddleware
     }
 
     /// <summary>
-    /// Matching is substring-based and case-insensitive, so any path containing "/health" or
-    /// "/ready" anywhere is skipped, such as "/api/ready-orders".
+    /// Matching is case-insensitive; health words must be a whole path segment, so
+    /// "/api/ready" is skipped and "/api/ready-orders" is not.
     /// </summary>
     private bool ShouldSkipTelemetry(PathString path)
     {
         var pathValue = path.Value?.ToLowerInvariant() ?? "";
+        var segments = pathValue.Split('/');
 
         // Skip health checks
-        if (pathValue.Contains("/health") || pathValue.Contains("/healthz") ||
-            pathValue.Contains("/alive") || pathValue.Contains("/ready"))
+        if (segments.Contains("health") || segments.Contains("healthz") ||
+            segments.Contains("alive") || segments.Contains("ready"))
         {
             return true;
         }

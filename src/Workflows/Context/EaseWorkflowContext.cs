@@ -143,7 +143,8 @@ public class EaseWorkflowContext
         if (data.TryGetValue("created_at", out var createdAt) && createdAt != null)
         {
             // An unparsable created_at is ignored silently and keeps the construction time.
-            if (DateTime.TryParse(createdAt.ToString(), out var parsedDate))
+            if (DateTime.TryParse(createdAt.ToString(), System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.RoundtripKind, out var parsedDate))
                 context.CreatedAt = parsedDate;
         }
 

@@ -40,8 +40,9 @@ public static class WorkflowContextHelper
             {
                 // Handle case where context was serialized through JSON
                 var deserialized = JsonSerializer.Deserialize<Dictionary<string, object?>>(jsonElement.GetRawText());
-                // Nested values here remain JsonElement, so the metadata is not a
-                // Dictionary<string, object?> and comes back empty.
+                // Nested values remain JsonElement, so the metadata object is read into a dictionary.
+                if (deserialized!.GetValueOrDefault("metadata") is JsonElement { ValueKind: JsonValueKind.Object } metadata)
+                    deserialized["metadata"] = metadata.Deserialize<Dictionary<string, object?>>();
                 return EaseWorkflowContext.FromDictionary(deserialized!);
             }
 

@@ -173,8 +173,8 @@ public class ApprovalWorkflow : BaseWorkflow
     [WorkflowSignal]
     public void Reject(string rejectedBy, string? reason = null)
     {
-        // A later Reject overwrites _comments with the reason but keeps _approved, so approval
-        // still decides the outcome.
+        // Approval decides the outcome, so a Reject after it leaves the approval record intact.
+        if (_approved) return;
         _rejected = true;
         _rejectedBy = rejectedBy;
         _comments = reason;

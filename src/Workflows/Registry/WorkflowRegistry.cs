@@ -53,6 +53,10 @@ public static class WorkflowRegistry
                     Description = attribute.Description
                 };
             }
+            else
+            {
+                _metadata.Remove(name);
+            }
 
             _logger?.LogInformation("Registered workflow: {Name} -> {TypeName}", name, workflowType.Name);
         }
