@@ -172,7 +172,7 @@ public abstract class BaseWorkflow
                 }
             }
 
-            TResult result = value is TResult typed ? typed : value is null ? default! : (TResult)Convert.ChangeType(value, typeof(TResult));
+            TResult result = value is null ? default! : (TResult)ConvertTo(value, typeof(TResult))!;
             sw.Stop();
             
             // Emit activity success event (if telemetry injected)
@@ -635,10 +635,8 @@ public abstract class BaseWorkflow
             var p = parameters[i];
             if (data is not null && data.TryGetValue(p.Name!, out var val))
             {
-                // Convert if necessary; a nullable parameter takes its underlying type
-                args[i] = val is null || p.ParameterType.IsInstanceOfType(val)
-                    ? val
-                    : Convert.ChangeType(val, Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType);
+                // Convert if necessary
+                args[i] = ConvertTo(val, p.ParameterType);
             }
             else
             {
@@ -649,6 +647,13 @@ public abstract class BaseWorkflow
 
         return args;
     }
+
+    /// <summary>
+    /// Converts a value to a parameter or result type; a value that already fits is kept, and a
+    /// nullable type takes its underlying type.
+    /// </summary>
+    private static object? ConvertTo(object? value, Type type) =>
+        value is null || type.IsInstanceOfType(value) ? value : Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type);
 }
 
 /// <summary>
