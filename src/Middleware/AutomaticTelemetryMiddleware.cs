@@ -13,11 +13,11 @@ namespace Ease.Framework.Core.Middleware;
 public class AutomaticTelemetryMiddleware
 {
     private readonly RequestDelegate _next;
-    private readonly Microsoft.Extensions.Logging.ILogger<AutomaticTelemetryMiddleware> _logger;
+    private readonly ILogger<AutomaticTelemetryMiddleware> _logger;
 
     public AutomaticTelemetryMiddleware(
         RequestDelegate next,
-        Microsoft.Extensions.Logging.ILogger<AutomaticTelemetryMiddleware> logger)
+        ILogger<AutomaticTelemetryMiddleware> logger)
     {
         _next = next ?? throw new ArgumentNullException(nameof(next));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));

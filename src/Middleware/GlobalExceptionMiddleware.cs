@@ -15,7 +15,7 @@ namespace Ease.Framework.Core.Middleware;
 public class GlobalExceptionMiddleware
 {
     private readonly RequestDelegate _next;
-    private readonly Microsoft.Extensions.Logging.ILogger<GlobalExceptionMiddleware> _logger;
+    private readonly ILogger<GlobalExceptionMiddleware> _logger;
     private readonly ILoggingContextAccessor _contextAccessor;
     /// <summary>
     /// This flag controls whether stack traces, error details and raw messages reach the client and
@@ -25,7 +25,7 @@ public class GlobalExceptionMiddleware
 
     public GlobalExceptionMiddleware(
         RequestDelegate next,
-        Microsoft.Extensions.Logging.ILogger<GlobalExceptionMiddleware> logger,
+        ILogger<GlobalExceptionMiddleware> logger,
         ILoggingContextAccessor contextAccessor,
         bool isDevelopment = false)
     {

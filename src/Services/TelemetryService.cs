@@ -247,7 +247,7 @@ public class TelemetryService : ITelemetryService
         // Get logging context from accessor
         var context = _contextAccessor.GetContext();
 
-        var payload = new TelemetryPayload
+        return new TelemetryPayload
         {
             app_id = _appId,
             tenant_id = @event.TenantId ?? context?.TenantId ?? "unknown",
@@ -261,7 +261,5 @@ public class TelemetryService : ITelemetryService
             session_id = context?.SessionId,
             correlation_id = context?.CorrelationId
         };
-
-        return payload;
     }
 }

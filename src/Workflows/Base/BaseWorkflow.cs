@@ -372,8 +372,7 @@ public abstract class BaseWorkflow
             try
             {
                 // Invoke query handler with no params
-                var result = method.Invoke(this, null);
-                return result;
+                return method.Invoke(this, null);
             }
             catch (Exception ex)
             {
@@ -625,7 +624,7 @@ public abstract class BaseWorkflow
     /// <summary>
     /// Build parameter array for reflective method invocation from a data dictionary.
     /// </summary>
-    private static object?[] BuildMethodParameters(System.Reflection.MethodInfo method, Dictionary<string, object>? data)
+    private static object?[] BuildMethodParameters(MethodInfo method, Dictionary<string, object>? data)
     {
         var parameters = method.GetParameters();
         var args = new object?[parameters.Length];

@@ -174,11 +174,10 @@ public class EaseWorkflowContext
 
         // The validating constructor runs here, so a copy of a context with an empty tenant or
         // correlation ID throws.
-        var newContext = new EaseWorkflowContext(TenantSlug, CorrelationId, UserId, AppId, newMetadata)
+        return new EaseWorkflowContext(TenantSlug, CorrelationId, UserId, AppId, newMetadata)
         {
             RequestId = RequestId,
             CreatedAt = CreatedAt
         };
-        return newContext;
     }
 }

@@ -199,8 +199,8 @@ public static class WorkflowRegistry
                 {
                     // The attribute name is used as given. Unlike RegisterWorkflow in the harness,
                     // there is no fallback to the class name.
-                    Register(attribute.Name!, workflowType);
-                    discovered.Add(attribute.Name!);
+                    Register(attribute.Name, workflowType);
+                    discovered.Add(attribute.Name);
                 }
             }
 
