@@ -6,6 +6,7 @@ using Ease.Framework.Core.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Ease.Framework.Core.Extensions;
 
@@ -29,9 +30,7 @@ public static class ServiceCollectionExtensions
         // Legacy: Still supports LogstashHost/PrometheusHost/VaultUrl for backward compatibility
 
         var platformOptions = new EasePlatformOptions();
-        // The section name is repeated as a literal here and below; it must stay equal to
-        // SectionName, which the error message below reports.
-        configuration.GetSection("EasePlatform").Bind(platformOptions);
+        configuration.GetSection(EasePlatformOptions.SectionName).Bind(platformOptions);
 
         // Validate configuration on startup
         try
@@ -54,7 +53,7 @@ public static class ServiceCollectionExtensions
 
         // Configure options with validation
         services.Configure<EasePlatformOptions>(
-            configuration.GetSection("EasePlatform"));
+            configuration.GetSection(EasePlatformOptions.SectionName));
 
         // Register Logging Context Accessor
         services.AddSingleton<ILoggingContextAccessor, LoggingContextAccessor>();
@@ -107,7 +106,7 @@ public static class WebApplicationExtensions
     {
         // Only the exact name "Development" turns on development mode; any other environment name,
         // including a custom one, gets the non-development behaviour.
-        var isDevelopment = app.Environment.EnvironmentName == "Development";
+        var isDevelopment = app.Environment.EnvironmentName == Environments.Development;
 
         app.UseEaseFramework(isDevelopment);
 

@@ -85,8 +85,7 @@ public class WorkflowTestHarness : IAsyncDisposable
     {
         // Only an attribute declared on the type itself is read. An attribute on a base class is
         // ignored, so the class name is used.
-        var attribute = workflowType.GetCustomAttributes(typeof(EaseWorkflowAttribute), false)
-            .FirstOrDefault() as EaseWorkflowAttribute;
+        var attribute = workflowType.GetCustomAttribute<EaseWorkflowAttribute>(false);
         var name = attribute?.Name ?? workflowType.Name;
 
         // The local map only feeds the list of known names in error messages. The static registry
@@ -418,7 +417,7 @@ public class WorkflowTestHarness : IAsyncDisposable
         {
             // Clean input (remove context for workflow execution)
             var cleanInput = execution.Input
-                .Where(kvp => kvp.Key != "_ease_context")
+                .Where(kvp => kvp.Key != WorkflowContextHelper.EASE_CONTEXT_KEY)
                 .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
             // Extract context (for telemetry, logging, multi-tenancy)
