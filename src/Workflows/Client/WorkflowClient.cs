@@ -166,12 +166,11 @@ public class WorkflowClient : IDisposable
         var enrichedInput = WorkflowContextHelper.InjectContext(input, context);
 
         // Get task queue
-        var workflowMetadata = WorkflowRegistry.Get(workflowType);
-        var registryType = WorkflowRegistry.GetMetadata(workflowType);
+        var registryMetadata = WorkflowRegistry.GetMetadata(workflowType);
         // The task queue is chosen in this order: the explicit taskQueue argument, then the
         // registry's TaskQueue for the type, then "ease_{workflowType}". For example, type
         // "invoice" with no override and no registry queue gives "ease_invoice".
-        var queue = taskQueue ?? registryType?.TaskQueue ?? $"ease_{workflowType}";
+        var queue = taskQueue ?? registryMetadata?.TaskQueue ?? $"ease_{workflowType}";
 
         try
         {
