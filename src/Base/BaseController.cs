@@ -125,7 +125,7 @@ public abstract class BaseController : ControllerBase
     /// Return a no content response (204)
     /// </summary>
     /// <returns>204 No Content status</returns>
-    protected IActionResult NoContent()
+    protected new IActionResult NoContent()
     {
         // This hides the ControllerBase method of the same name and returns a bare 204 with no
         // envelope.
@@ -167,7 +167,7 @@ public abstract class BaseController : ControllerBase
     /// </summary>
     /// <param name="message">Error message</param>
     /// <returns>Standardized error response with 401 status</returns>
-    protected new IActionResult Unauthorized(string message = "Authentication required")
+    protected IActionResult Unauthorized(string message = "Authentication required")
     {
         var response = DTOs.StandardResponse<object>.ErrorResponse("UNAUTHORIZED", message, CorrelationId);
         return StatusCode(401, response);

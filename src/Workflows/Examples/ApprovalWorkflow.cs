@@ -85,7 +85,7 @@ public class ApprovalWorkflow : BaseWorkflow
             _itemType, _itemId, TenantSlug);
 
         // Wait for approval signal with timeout
-        await WaitForSignalAsync("approval_action", null, null, null, timeoutDays);
+        await WaitForSignalAsync("approval_action", timeoutDays: timeoutDays);
 
         // Determine outcome and return
         if (_approved)
